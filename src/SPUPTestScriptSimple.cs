@@ -1459,6 +1459,9 @@ public class SPUPTestScriptSimple : MonoBehaviour
                 LogFileManager.LogOut("Sequence_DEVICE_PAUSE_TREATMENT()");
                 StatusCrawl_AddText("Request: Pause");
 
+                string theResponse = "{\"PayloadType\":" + ((int)DataType.Write_PauseTreatment).ToString() + ",\"Action\":\"PAUSE\"}";
+                serialPort.Write(theResponse);
+
                 Sequence = (int)SequenceOfEvents.DEVICE_PAUSE_TREATMENT;
                 ResponseReceived = false;
                 }
@@ -2552,11 +2555,10 @@ public class SPUPTestScriptSimple : MonoBehaviour
 
         if(TrimDataInField == null || TrimDataInField == "")
             {
-            TrimDataInField = "0.0";
+            TrimDataInField = "0";
             }
 
-        // The up button turns an empty or non-numeric field into "0.0" first. The integer path
-        // parses that string, so it needs a field that already holds digits.
+        // The up button counts an empty or non-numeric field as 0.
         if(str[0] == 'i')
             {
             inputvalue_int = int.Parse(TrimDataInField);
@@ -2646,7 +2648,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
 
         if(TrimDataInField == null || TrimDataInField == "")
             {
-            TrimDataInField = "0.0";
+            TrimDataInField = "0";
             }
 
         if(str[0] == 'i')
