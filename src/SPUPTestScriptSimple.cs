@@ -1353,6 +1353,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
                 {    
                 Sequence = (int)SequenceOfEvents.DEVICE_STOP_TREATMENT;
                 Sequence_DEVICE_STOP_TREATMENT();
+                return;
                 }
             }
         else
