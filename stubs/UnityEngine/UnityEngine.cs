@@ -101,7 +101,14 @@ namespace UnityEngine
     // component; every frame calls Update, resumes the coroutines that are due, then LateUpdate.
     public static class FrameLoop
     {
-        static List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+        // Each behaviour's Awake, Start, Update and LateUpdate, looked up once when it is added.
+        static Dictionary<string, List<Action>> Methods = new Dictionary<string, List<Action>>
+            {
+            { "Awake", new List<Action>() },
+            { "Start", new List<Action>() },
+            { "Update", new List<Action>() },
+            { "LateUpdate", new List<Action>() },
+            };
         static List<(IEnumerator routine, int frame, double time)> Coroutines = new List<(IEnumerator, int, double)>();
         static int Frame = 0;
         internal static double GameTime = 0;
@@ -110,7 +117,10 @@ namespace UnityEngine
         public static void Clear()
             {
             GameObject.AllGameObjects.Clear();
-            Behaviours.Clear();
+            foreach(List<Action> methods in Methods.Values)
+                {
+                methods.Clear();
+                }
             Coroutines.Clear();
             Frame = 0;
             GameTime = 0;
@@ -118,7 +128,14 @@ namespace UnityEngine
 
         internal static void Add(MonoBehaviour behaviour)
             {
-            Behaviours.Add(behaviour);
+            foreach(KeyValuePair<string, List<Action>> methods in Methods)
+                {
+                MethodInfo method = behaviour.GetType().GetMethod(methods.Key, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+                if(method != null)
+                    {
+                    methods.Value.Add((Action)Delegate.CreateDelegate(typeof(Action), behaviour, method));
+                    }
+                }
             }
 
         //-------------------------------------
@@ -159,13 +176,9 @@ namespace UnityEngine
 
         static void Call(string methodName)
             {
-            foreach(MonoBehaviour behaviour in Behaviours.ToArray())
+            foreach(Action method in Methods[methodName].ToArray())
                 {
-                MethodInfo method = behaviour.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
-                if(method != null)
-                    {
-                    ((Action)Delegate.CreateDelegate(typeof(Action), behaviour, method))();
-                    }
+                method();
                 }
             }
     }
