@@ -146,13 +146,15 @@ public class Scene
                 {
                 screen.Append(": " + text.Replace("\n", "\\n"));
                 }
-            if(gameObject.GetComponent<ProgressBar>() != null)
+            ProgressBar bar = gameObject.GetComponent<ProgressBar>();
+            if(bar != null)
                 {
-                screen.Append(": " + gameObject.GetComponent<ProgressBar>().BarValue.ToString("0.#"));
+                screen.Append(": " + bar.BarValue.ToString("0.#"));
                 }
-            if(gameObject.GetComponent<RawImage>() != null)
+            RawImage picture = gameObject.GetComponent<RawImage>();
+            if(picture != null)
                 {
-                Texture2D photo = gameObject.GetComponent<RawImage>().texture as Texture2D;
+                Texture2D photo = picture.texture as Texture2D;
                 screen.Append(" (photo: " + (photo == null ? 0 : photo.bytes.Length) + " bytes)");
                 }
             screen.AppendLine();
