@@ -116,7 +116,16 @@ public class Scene
                 object result = method.Invoke(Script, words.Length > 2 ? new object[] { words[2] } : null);
                 return result?.ToString();
             case "type":
-                GameObject.Find(words[1]).GetComponent<InputField>().text = words.Length > 2 ? words[2] : "";
+                // A Text with no input field (the ten-key's display) only takes the text, as the keypad's keys do.
+                GameObject typedObject = GameObject.Find(words[1]);
+                InputField inputField = typedObject.GetComponent<InputField>();
+                string typed = words.Length > 2 ? words[2] : "";
+                if(inputField == null)
+                    {
+                    typedObject.GetComponent<Text>().text = typed;
+                    return null;
+                    }
+                inputField.text = typed;
                 Script.InputField_OnEndEdit(words[1]);
                 return null;
             case "plug":

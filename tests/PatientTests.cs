@@ -59,7 +59,7 @@ public class PatientTests
         scene.Run("type iPatientID abc");
         Assert.Equal("12345", scene.Script.InputField_PatientID.text);
 
-        scene.Script.Text_TenKey.text = "7";
+        scene.Run("type Text_TenKey 7");
         scene.Run("click Clicked_TenKeyEnter");
         Assert.Equal("00-007", scene.Script.InputField_PatientID.text);
         Assert.Equal(7, scene.Stimulator.iPatientID);
