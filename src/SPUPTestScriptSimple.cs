@@ -1393,6 +1393,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
 
 
         Text_Stimulating_Stopped.text = "Stopped";
+        Flag_TreatmentRunning = false;
 
 		string theResponse = "{\"PayloadType\":" + ((int)DataType.Write_StopTreatment).ToString() + ",\"Action\":\"STOP\"}";
 
