@@ -1145,12 +1145,12 @@ public class SPUPTestScriptSimple : MonoBehaviour
         CurrentDevice.iFirmwareVersion = 123;
         CurrentDevice.iPatientID = 456;
         CurrentDevice.iDeviceSerialNum = 789;
-        CurrentDevice.iTimestampDelay = (float)10.2;
+        CurrentDevice.iTimestampDelay = 10.2f;
         CurrentDevice.fTargetCurrent = 1;
         CurrentDevice.iNumTreatmentRecords = 100;
-        CurrentDevice.fVoltageSensed = (float) 2.9;
-        CurrentDevice.fCurrentSensed = (float) 3.9;
-        CurrentDevice.fReadBatteryStatus = (float) 99.99;
+        CurrentDevice.fVoltageSensed = 2.9f;
+        CurrentDevice.fCurrentSensed = 3.9f;
+        CurrentDevice.fReadBatteryStatus = 99.99f;
 
         serialPort.WriteJSON(CurrentDevice);
 
@@ -1368,7 +1368,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
                 LogFileManager.LogOut("Treatment " + logoutString);
                 }
             }
-                PreSequence = (int)Sequence;
+                PreSequence = Sequence;
                 Sequence = (int)SequenceOfEvents.DEVICE_TREATMENT_RUNNING;
 
                 
@@ -1701,7 +1701,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
                 TotalMillisecondsDuration = 0;
                 }
 
-            System.TimeSpan durationElapsedSoFar = System.TimeSpan.FromSeconds((double)Time.deltaTime);
+            System.TimeSpan durationElapsedSoFar = System.TimeSpan.FromSeconds(Time.deltaTime);
 
             TimeSpanDuration += durationElapsedSoFar ;
             TotalMillisecondsDuration += durationElapsedSoFar.TotalMilliseconds;
@@ -2273,11 +2273,11 @@ public class SPUPTestScriptSimple : MonoBehaviour
 
             // An empty visible text leaves the method straight away, so nothing is parsed or sent
             // and the field keeps its state.
-            if( ((object)field.textComponent.text).ToString() == "")
+            if(field.textComponent.text == "")
                 {
                 return;
                 }
-            string workpiece = ((object)field.text).ToString();
+            string workpiece = field.text;
             int inputvalue_int = 0;
             float inputvalue_float = 0;
             string inputstring_onlylegalchars = "";
