@@ -381,8 +381,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
                 {
                 GameObject tempgo = GameObject.Find(inputFieldName);
 
-                InputField inputfield = null;
-                inputfield = tempgo.GetComponent<InputField>();
+                InputField inputfield = tempgo.GetComponent<InputField>();
 
                 if(inputfield != null)
                     {
@@ -668,8 +667,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         TimeSpanDuration = new TimeSpan(0, 0, 0);
         // Year 2000 marks that no timing has started; LateUpdate checks for it when the treatment
         // begins.
-        System.DateTime nada = new System.DateTime(2000, 1, 1, 1, 1, 1);
-        ProgressBarDurationDateTime = nada;
+        ProgressBarDurationDateTime = new System.DateTime(2000, 1, 1, 1, 1, 1);
 
         ProgressBar.BarValue = 0;
         ProgressBarPercentage = 0;
@@ -1687,13 +1685,10 @@ public class SPUPTestScriptSimple : MonoBehaviour
                     }
                 }
 
-            System.DateTime dtTemp = ProgressBarDurationDateTime.Date;
-            
-			int iYear = dtTemp.Year;
             // Year 2000 is the marker that ResetVariablesForDisconnectOrStopMode leaves behind.
             // The first running frame sees it, takes ProgressBarStartDateTime as the anchor and
             // sets the elapsed total back to zero.
-            if(iYear == 2000)
+            if(ProgressBarDurationDateTime.Year == 2000)
                 {
                 ProgressBarDurationDateTime = ProgressBarStartDateTime;
                 TimeSpanDuration = ProgressBarStartDateTime.TimeOfDay;
@@ -2082,7 +2077,6 @@ public class SPUPTestScriptSimple : MonoBehaviour
 
         InputField field = InputField_PatientID;
         field.text = valuestring;
-        string workpiece = valuestring;
         int inputvalue_int = 0;
         string inputstring_onlylegalchars = "";
         bool FlagBadEntry = false;
@@ -2093,7 +2087,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         if(str[0] == 'i')
             {      
             //have an integer
-            foreach (char c in workpiece)
+            foreach (char c in valuestring)
                 {
                 if ((c >= '0' && c <= '9'))
                     {
@@ -2122,7 +2116,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         else
             {     
             //have a float
-            foreach (char c in workpiece) {
+            foreach (char c in valuestring) {
                 if ((c >= '0' && c <= '9') || (c == '.')) {
                     inputstring_onlylegalchars = inputstring_onlylegalchars + c;
                     }
@@ -2135,7 +2129,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
                 }
             else
                 {
-                float temp2 = float.Parse(inputstring_onlylegalchars);    
+                float.Parse(inputstring_onlylegalchars);    
                 }
             }
 
@@ -2546,8 +2540,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         string dataInField = field.text;
 
         string TrimDataInField = "";
-        string workpiece = dataInField;
-        foreach (char c in workpiece) 
+        foreach (char c in dataInField) 
             {
             if ((c >= '0' && c <= '9') || (c == '.'))
                 {
@@ -2639,8 +2632,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         string dataInField = field.text;
 
         string TrimDataInField = "";
-        string workpiece = dataInField;
-        foreach (char c in workpiece) 
+        foreach (char c in dataInField) 
             {
             if ((c >= '0' && c <= '9') || (c == '.'))
                 {
