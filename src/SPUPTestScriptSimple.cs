@@ -938,7 +938,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
             CurrentlyWaitingForResponse = true;
             ResponseReceived = false;
             ClockTimer_TenthsOfASecond = -2;
-            serialPort.WriteCRLF("{\"PayloadType\": 20}");
+            serialPort.WriteCRLF("{\"PayloadType\": " + ((int)DataType.Read_EarstimIdentify).ToString() + "}");
             Debug.Log("Sequence_DEVICE_REQUEST_NAME()");
             }
         PreSequence = Sequence;
@@ -1072,7 +1072,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         ClockTimer_TenthsOfASecond = -2;
 
         LogFileManager.LogOut("Sequence_DEVICE_GET_FIRMWARE()");
-        serialPort.WriteCRLF("{\"PayloadType\": 16}");
+        serialPort.WriteCRLF("{\"PayloadType\": " + ((int)DataType.Read_iFirmwareVersion).ToString() + "}");
         Sequence_IncrementToNextFunction();
         }
     bool Flag_ReceivedFirmware;
@@ -1096,7 +1096,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
 
         CurrentlyWaitingForResponse = true;
         ResponseReceived = false;
-        serialPort.WriteCRLF("{\"PayloadType\": 3}");
+        serialPort.WriteCRLF("{\"PayloadType\": " + ((int)DataType.Read_DeviceDateTime).ToString() + "}");
         }
 
     //-------------------------------------
@@ -1110,7 +1110,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         CurrentlyWaitingForResponse = true;
         ResponseReceived = false;
         ClockTimer_TenthsOfASecond = -2;
-        serialPort.WriteCRLF("{\"PayloadType\": 3}");
+        serialPort.WriteCRLF("{\"PayloadType\": " + ((int)DataType.Read_DeviceDateTime).ToString() + "}");
         Debug.Log("Sequence_DEVICE_GetDate()");
 
         Sequence_IncrementToNextFunction();
@@ -1656,8 +1656,8 @@ public class SPUPTestScriptSimple : MonoBehaviour
             serialPort.Flag_DeviceDisconnected = false;
             DeviceDisconnected();
             ClockTimer_TenthsOfASecond = -10;
-            PreSequence = 0;
-            Sequence = 1;
+            PreSequence = (int)SequenceOfEvents.DISCONNECTED;
+            Sequence = (int)SequenceOfEvents.DEVICE_LIST_SEARCH;
 
 
             return;
@@ -1750,13 +1750,13 @@ public class SPUPTestScriptSimple : MonoBehaviour
 
             switch(Sequence)  
                 {
-                // DISCONNECTED moves straight to DEVICE_LIST_SEARCH (value 1), starting again from
+                // DISCONNECTED moves straight to DEVICE_LIST_SEARCH, starting again from
                 // the first device in the list.
                 case (int)SequenceOfEvents.DISCONNECTED:
                     CurrentDevicelistNumberToTry = 0;
 
-                    PreSequence = 0;
-                    Sequence = 1;
+                    PreSequence = (int)SequenceOfEvents.DISCONNECTED;
+                    Sequence = (int)SequenceOfEvents.DEVICE_LIST_SEARCH;
 
                     break;  
                 case (int)SequenceOfEvents.DEVICE_LIST_SEARCH:
@@ -1775,8 +1775,8 @@ public class SPUPTestScriptSimple : MonoBehaviour
                     if(serialPort.SerialPortHandle == -1)
                         {
 						LogFileManager.LogOut("LateUpdate() SerialPortHandle = -1");
-                        PreSequence = 0;
-                        Sequence = 1;
+                        PreSequence = (int)SequenceOfEvents.DISCONNECTED;
+                        Sequence = (int)SequenceOfEvents.DEVICE_LIST_SEARCH;
                         return;
                         }
                     Sequence_DEVICE_EARSTIM_FOUND();

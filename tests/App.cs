@@ -35,9 +35,9 @@ static class App
         }
 
     // How many requests of this payload type the stimulator has received.
-    public static int Sent(this Scene scene, int payloadType)
+    public static int Sent(this Scene scene, SPUPTestScriptSimple.DataType payloadType)
         {
-        return scene.Stimulator.Received.Count(r => JsonDocument.Parse(r).RootElement.GetProperty("PayloadType").GetInt32() == payloadType);
+        return scene.Stimulator.Received.Count(r => JsonDocument.Parse(r).RootElement.GetProperty("PayloadType").GetInt32() == (int)payloadType);
         }
 
     public static string Log()

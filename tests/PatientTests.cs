@@ -46,7 +46,7 @@ public class PatientTests
         {
         Scene scene = App.WithPatient();
         Assert.Equal("12-345", scene.Script.InputField_PatientID.text);
-        Assert.Equal(1, scene.Sent(5));
+        Assert.Equal(1, scene.Sent(SPUPTestScriptSimple.DataType.Write_iPatientID));
         Assert.Equal(12345, scene.Stimulator.iPatientID);
         Assert.Equal("130", scene.Script.InputField_Frequency.text);
         Assert.Equal("100", scene.Script.InputField_PulseWidth.text);
@@ -54,7 +54,7 @@ public class PatientTests
         Assert.True(scene.Script.Stimulation_Container.activeSelf);
 
         scene.Run("type iPatientID 12345");
-        Assert.Equal(1, scene.Sent(5));
+        Assert.Equal(1, scene.Sent(SPUPTestScriptSimple.DataType.Write_iPatientID));
 
         scene.Run("type iPatientID abc");
         Assert.Equal("12345", scene.Script.InputField_PatientID.text);
