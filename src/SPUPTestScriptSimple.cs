@@ -355,7 +355,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
 
 
     //-------------------------------------
-    //Clock_Ticker
+    //ClockTimer_Seconds()
     IEnumerator ClockTimer_Seconds()
     {
 		
@@ -849,7 +849,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         }
 
     //-------------------------------------
-    //IncrementSequenceToNextFunction()
+    //Sequence_IncrementToNextFunction()
     public void Sequence_IncrementToNextFunction()
         {
         ResponseReceived = false;
@@ -1190,7 +1190,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         string thedate = rightnow.Year.ToString("00") + "-" + rightnow.Month.ToString("00") + "-" + rightnow.Day.ToString("00") + "T" + 
         rightnow.Hour.ToString("00") + ":" + rightnow.Minute.ToString("00") + ":" + rightnow.Second.ToString("00") + "Z";
 
-		string theResponse = "{\"PayloadType\":" + ((int)DataType.Write_DeviceDateTime).ToString() + ",\"DateTime\":\"" + thedate + "\"}";
+		string payloadcommand = "{\"PayloadType\":" + ((int)DataType.Write_DeviceDateTime).ToString() + ",\"DateTime\":\"" + thedate + "\"}";
 
         LogFileManager.LogOut("Synchronize DateTime");
         StatusCrawl_AddText("Synchronize DateTime");
@@ -1199,7 +1199,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         ResponseReceived = false;
         ClockTimer_TenthsOfASecond = -2;
 
-        serialPort.Write(theResponse);
+        serialPort.Write(payloadcommand);
 
         Debug.Log("Sequence_DEVICE_DATE_SYNCHRONIZE()");
         Sequence_IncrementToNextFunction();
@@ -1317,11 +1317,11 @@ public class SPUPTestScriptSimple : MonoBehaviour
 
             Debug.Log("Sequence_DEVICE_START_TREATMENT()");
 
-		    string theResponse = "{\"PayloadType\":" + ((int)DataType.Write_StartTreatment).ToString() + ",\"Action\":\"START\"}";
+		    string payloadcommand = "{\"PayloadType\":" + ((int)DataType.Write_StartTreatment).ToString() + ",\"Action\":\"START\"}";
             ClockTimer_TenthsOfASecond = -2;
             ResponseReceived = false;
 
-            serialPort.Write(theResponse);
+            serialPort.Write(payloadcommand);
             // The start time is recorded after the START write. LateUpdate uses it as the anchor
             // on the first running frame.
             ProgressBarStartDateTime = System.DateTime.Now;
@@ -1393,7 +1393,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         Text_Stimulating_Stopped.text = "Stopped";
         Flag_TreatmentRunning = false;
 
-		string theResponse = "{\"PayloadType\":" + ((int)DataType.Write_StopTreatment).ToString() + ",\"Action\":\"STOP\"}";
+		string payloadcommand = "{\"PayloadType\":" + ((int)DataType.Write_StopTreatment).ToString() + ",\"Action\":\"STOP\"}";
 
         LogFileManager.LogOut("Sequence_DEVICE_STOP_TREATMENT()");
 
@@ -1406,7 +1406,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
         Sequence = (int)SequenceOfEvents.DEVICE_WAIT_FOR_TREATMENT_STOPPED;
         this.ResponseReceived = false;
 
-        serialPort.Write(theResponse);
+        serialPort.Write(payloadcommand);
 
         }
 
@@ -1459,8 +1459,8 @@ public class SPUPTestScriptSimple : MonoBehaviour
                 LogFileManager.LogOut("Sequence_DEVICE_PAUSE_TREATMENT()");
                 StatusCrawl_AddText("Request: Pause");
 
-                string theResponse = "{\"PayloadType\":" + ((int)DataType.Write_PauseTreatment).ToString() + ",\"Action\":\"PAUSE\"}";
-                serialPort.Write(theResponse);
+                string payloadcommand = "{\"PayloadType\":" + ((int)DataType.Write_PauseTreatment).ToString() + ",\"Action\":\"PAUSE\"}";
+                serialPort.Write(payloadcommand);
 
                 Sequence = (int)SequenceOfEvents.DEVICE_PAUSE_TREATMENT;
                 ResponseReceived = false;
@@ -1475,7 +1475,7 @@ public class SPUPTestScriptSimple : MonoBehaviour
 
     //---
     //-------------------------------------
-    //Sequence_DEVICE_TREATMENT_PAUSED
+    //Sequence_DEVICE_WAIT_FOR_TREATMENT_PAUSED
     //-------------------------------------
     public void Sequence_DEVICE_WAIT_FOR_TREATMENT_PAUSED()
         {
@@ -1502,13 +1502,13 @@ public class SPUPTestScriptSimple : MonoBehaviour
         StatusCrawl_AddText("Read DateTimes");
         Debug.Log("Sequence_DEVICE_READ_TREATMENT_DATETIMES()");
 
-        string theResponse = "{\"PayloadType\":" + ((int)DataType.Read_TreatmentDateTimes).ToString() + "}";
+        string payloadcommand = "{\"PayloadType\":" + ((int)DataType.Read_TreatmentDateTimes).ToString() + "}";
         ClockTimer_TenthsOfASecond = -2;
         ResponseReceived = false;
 
         Sequence = (int)SequenceOfEvents.DEVICE_WAIT_FOR_TREATMENT_DATETIMES;
 
-        serialPort.Write(theResponse);
+        serialPort.Write(payloadcommand);
 
         }
 
@@ -1541,13 +1541,13 @@ public class SPUPTestScriptSimple : MonoBehaviour
         StatusCrawl_AddText("Read Next Block");
         Debug.Log("Sequence_DEVICE_READ_NEXT_BLOCK_TREATMENT_DATA()");
 
-        string theResponse = "{\"PayloadType\":" + ((int)DataType.Read_NextBlockTreatmentData).ToString() + "}";
+        string payloadcommand = "{\"PayloadType\":" + ((int)DataType.Read_NextBlockTreatmentData).ToString() + "}";
         ClockTimer_TenthsOfASecond = -2;
         ResponseReceived = false;
 
         Sequence = (int)SequenceOfEvents.DEVICE_WAIT_FOR_NEXT_BLOCK_TREATMENT_DATA;
 
-        serialPort.Write(theResponse);
+        serialPort.Write(payloadcommand);
 
         }
 
